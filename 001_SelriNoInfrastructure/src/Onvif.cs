@@ -53,19 +53,19 @@ public sealed class OnvifClient(string username, string password) : IDisposable
             var config = e.Descendants().FirstOrDefault(x => x.Name.LocalName == "VideoEncoderConfiguration");
             var res = config?.Descendants().FirstOrDefault(x => x.Name.LocalName == "Resolution");
             // A missing or unparsable resolution leaves width and height at 0, so such a profile
-            // only matches in Automatic mode.
+            // only matches in Standard mode.
             _ = int.TryParse(res is null ? "" : Value(res, "Width"), out var w); _ = int.TryParse(res is null ? "" : Value(res, "Height"), out var h);
             var token = (string?)e.Attribute("token") ?? ""; return new MediaProfile(token, Value(e, "Name") is { Length: > 0 } n ? n : token, w, h);
         }).Where(p => p.Token.Length > 0).ToArray();
         if (profiles.Length == 0) throw new InvalidDataException("No ONVIF media profiles were returned.");
         MediaProfile selected;
-        if (resolution == ResolutionPreference.Automatic)
+        if (resolution == ResolutionPreference.Standard)
             selected = profiles.FirstOrDefault(p => p.Token == preferredToken) ?? profiles[0];
         else
         {
-            // Every preference other than Standard and SubStream, Automatic excepted, means
-            // 1920×1080; only exact width and height matches are accepted.
-            var (width, height) = resolution switch { ResolutionPreference.Standard => (1280, 720), ResolutionPreference.SubStream => (640, 480), _ => (1920, 1080) };
+            // Every preference other than HD and VGA, Standard excepted, means 1920×1080; only
+            // exact width and height matches are accepted.
+            var (width, height) = resolution switch { ResolutionPreference.HD => (1280, 720), ResolutionPreference.VGA => (640, 480), _ => (1920, 1080) };
             selected = profiles.FirstOrDefault(p => p.Width == width && p.Height == height)
                 ?? throw new InvalidDataException($"Requested {width}×{height} is unavailable. Choose Standard or another resolution. Available: {string.Join(", ", profiles.Select(p => p.ToString()))}");
         }
@@ -98,7 +98,7 @@ public sealed class OnvifClient(string username, string password) : IDisposable
             body = body.Replace("v:", prefix + ":", StringComparison.Ordinal);
             var xml = $@"<?xml version=""1.0"" encoding=""UTF-8""?><s:Envelope xmlns:s=""{env}"" xmlns:{prefix}=""{ns}"" xmlns:tt=""http://www.onvif.org/ver10/schema"">{(authenticate ? SecurityHeader() : "")}<s:Body><{prefix}:{operation}>{body}</{prefix}:{operation}></s:Body></s:Envelope>";
             var bytes = Encoding.UTF8.GetBytes(xml);
-            var request = new HttpRequestMessage(HttpMethod.Post, url) { Version = HttpVersion.Version11, VersionPolicy = HttpVersionPolicy.RequestVersionExact, Content = new ByteArrayContent(bytes) };
+            var request = new HttpRequestMessage(HttpMethod.Post, url) { Version = HttpVersion.Version11, Content = new ByteArrayContent(bytes) };
             try
             {
                 // Do not reuse an idle connection (and its old authentication state) between camera-supplied URLs.
@@ -112,7 +112,7 @@ public sealed class OnvifClient(string username, string password) : IDisposable
                 try
                 {
                     using var response = await http.SendAsync(request, cancellation);
-                    var text = await response.Content.ReadAsStringAsync(cancellation);
+                    var text = await response.Content.ReadAsStringAsync();
                     XDocument? document = null;
                     // An unparsable body is treated like no body, so the HTTP status still decides
                     // the error.
@@ -140,15 +140,16 @@ public sealed class OnvifClient(string username, string password) : IDisposable
                 catch (OnvifRequestException) { throw; }
                 catch (HttpRequestException ex)
                 {
-                    var detail = ex.HttpRequestError switch
+                    // Mono reports the transport failure as the inner exception.
+                    var detail = ex.InnerException switch
                     {
-                        HttpRequestError.ConnectionError => "Could not connect to the camera's ONVIF port. Check that ONVIF is enabled and the advertised IP/port is reachable.",
-                        HttpRequestError.NameResolutionError => "The camera address could not be resolved.",
-                        HttpRequestError.SecureConnectionError => "The HTTPS connection failed. Check the camera certificate and service address.",
-                        HttpRequestError.InvalidResponse or HttpRequestError.ResponseEnded => "The camera closed the connection or returned an invalid HTTP response.",
-                        _ => $"HTTP transport failed ({ex.HttpRequestError}). Check the ONVIF service address and network connection."
+                        SocketException { SocketErrorCode: SocketError.HostNotFound or SocketError.NoData or SocketError.TryAgain } => "The camera address could not be resolved.",
+                        SocketException => "Could not connect to the camera's ONVIF port. Check that ONVIF is enabled and the advertised IP/port is reachable.",
+                        System.Security.Authentication.AuthenticationException => "The HTTPS connection failed. Check the camera certificate and service address.",
+                        IOException => "The camera closed the connection or returned an invalid HTTP response.",
+                        _ => $"HTTP transport failed ({ex.InnerException?.GetType().Name ?? ex.Message}). Check the ONVIF service address and network connection."
                     };
-                    throw new OnvifRequestException(operation, url, detail, ex.StatusCode);
+                    throw new OnvifRequestException(operation, url, detail);
                 }
                 catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
                 {
@@ -164,13 +165,14 @@ public sealed class OnvifClient(string username, string password) : IDisposable
         // With no username the header is omitted, and the request relies on HTTP credentials from
         // the handler alone.
         if (username.Length == 0) return "";
-        var nonce = RandomNumberGenerator.GetBytes(20);
+        var nonce = new byte[20];
+        using (var random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
         // Created uses camera time, e.g. a camera 90 s ahead gives an offset of +90 s, so the
         // timestamp matches the camera's window even when the local clock differs.
         var created = (DateTimeOffset.UtcNow + clockOffset).ToString("yyyy-MM-dd'T'HH:mm:ss.fff'Z'", CultureInfo.InvariantCulture);
         // PasswordDigest = Base64(SHA1(nonce + created + password)); the nonce bytes come first,
         // followed by the UTF-8 bytes of the timestamp and password.
-        var digest = Convert.ToBase64String(SHA1.HashData(nonce.Concat(Encoding.UTF8.GetBytes(created + password)).ToArray()));
+        var digest = Convert.ToBase64String(SHA1.Create().ComputeHash(nonce.Concat(Encoding.UTF8.GetBytes(created + password)).ToArray()));
         return $@"<s:Header><wsse:Security s:mustUnderstand=""1"" xmlns:wsse=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-secext-1.0.xsd"" xmlns:wsu=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-wssecurity-utility-1.0.xsd"">
 <wsse:UsernameToken><wsse:Username>{Escape(username)}</wsse:Username><wsse:Password Type=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-username-token-profile-1.0#PasswordDigest"">{digest}</wsse:Password><wsse:Nonce EncodingType=""http://docs.oasis-open.org/wss/2004/01/oasis-200401-wss-soap-message-security-1.0#Base64Binary"">{Convert.ToBase64String(nonce)}</wsse:Nonce><wsu:Created>{created}</wsu:Created></wsse:UsernameToken>
 </wsse:Security></s:Header>";
@@ -199,8 +201,9 @@ public sealed class OnvifClient(string username, string password) : IDisposable
 }
 
 public sealed class RecordingException(string message) : IOException(message);
-public sealed class OnvifRequestException(string operation, string url, string detail, HttpStatusCode? status = null) : HttpRequestException($"{operation} at {SafeEndpoint(url)}: {detail}", null, status)
+public sealed class OnvifRequestException(string operation, string url, string detail, HttpStatusCode? status = null) : HttpRequestException($"{operation} at {SafeEndpoint(url)}: {detail}")
 {
+    public HttpStatusCode? StatusCode { get; } = status;
     /// <summary>
     /// Credentials, query and fragment are removed so that exception messages show only the scheme,
     /// host, port and path.

@@ -16,13 +16,17 @@ public static class VideoStorageManager
     public static string ValidateRoot(string root)
     {
         if (!Path.IsPathFullyQualified(root)) throw new ArgumentException("Choose an absolute video folder path.");
-        string full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));
+        string full = TrimEndingDirectorySeparator(Path.GetFullPath(root));
         // The drive or share root is refused because cleanup would then delete videos anywhere on
         // that volume.
-        if (string.Equals(full, Path.TrimEndingDirectorySeparator(Path.GetPathRoot(full)!), StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(full, TrimEndingDirectorySeparator(Path.GetPathRoot(full)!), StringComparison.OrdinalIgnoreCase))
             throw new ArgumentException("Choose a dedicated video folder below the drive/share root, such as D:\\ValsalinVideos.");
         return full;
     }
+
+    /// <summary>Drops one trailing separator unless the path is a root; Mono lacks the Path method.</summary>
+    private static string TrimEndingDirectorySeparator(string path) =>
+        path.Length > Path.GetPathRoot(path)!.Length ? path.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) : path;
 
     public static async Task EnsureWithinLimitAsync(string root, decimal maximumGb, CancellationToken cancellation)
     {
@@ -116,7 +120,7 @@ public static class VideoStorageManager
         {
             RecurseSubdirectories = false,
             IgnoreInaccessible = false,
-            AttributesToSkip = FileAttributes.None,
+            AttributesToSkip = 0,
             ReturnSpecialDirectories = false
         };
         while (folders.TryPop(out string? folder))
