@@ -44,7 +44,7 @@ internal sealed class AboutForm : Form
         /// </summary>
         private int TextHeight(Label label, int width) => Math.Max(label.Font.Height,
             label.GetPreferredSize(new Size(Math.Max(1, width), 0)).Height) +
-            (int)Math.Ceiling(2 * DeviceDpi / 96F);
+            (int)Math.Ceiling(2 * Ui.Dpi / 96F);
 
         public override Size GetPreferredSize(Size proposedSize)
         {
@@ -90,7 +90,7 @@ internal sealed class AboutForm : Form
             // The corner radius is 16 logical pixels scaled by the monitor DPI (32 px at 192 DPI)
             // and is capped at half the shorter side, so on a card 20 px tall the arcs meet
             // instead of overlapping.
-            float radius = Math.Min(16F * DeviceDpi / 96F, Math.Min(Width, Height) / 2F);
+            float radius = Math.Min(16F * Ui.Dpi / 96F, Math.Min(Width, Height) / 2F);
             if (radius <= 0) return;
             float diameter = radius * 2F;
             using GraphicsPath path = new();

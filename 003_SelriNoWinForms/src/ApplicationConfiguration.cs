@@ -15,6 +15,5 @@ internal static class ApplicationConfiguration
         // classic look.
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

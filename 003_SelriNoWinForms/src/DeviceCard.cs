@@ -111,7 +111,7 @@ internal sealed class DeviceCard : UserControl
             };
         videoSurface.Controls.AddRange([video, placeholder]);
         videoSurface.SizeChanged += (_, _) =>
-            placeholderIcon.Visible = videoSurface.ClientSize.Height >= 140F * DeviceDpi / 96F;
+            placeholderIcon.Visible = videoSurface.ClientSize.Height >= 140F * Ui.Dpi / 96F;
         video.SizeChanged += (_, _) => ApplyVideoFit();
         fitButton.Click += (_, _) => { fillVideo = !fillVideo; ApplyVideoFit(); UpdateStatus(); };
         Controls.Add(videoSurface);
@@ -128,12 +128,11 @@ internal sealed class DeviceCard : UserControl
         {
             // The button row is capped at 348 logical pixels and centred, so on a wide card the
             // buttons don't spread out.
-            var width = Math.Min(bar.ClientSize.Width, (int)Math.Round(348 * DeviceDpi / 96F));
+            var width = Math.Min(bar.ClientSize.Width, (int)Math.Round(348 * Ui.Dpi / 96F));
             buttons.SetBounds((bar.ClientSize.Width - width) / 2, 0, width, bar.ClientSize.Height);
         }
 
         bar.SizeChanged += layoutActionButtons;
-        bar.DpiChangedAfterParent += layoutActionButtons;
         power = Icon("\uE7E8", AppText.T("Turn stream on/off"), async (_, _) => await ToggleAsync());
         mute = Icon("\uE74F", AppText.T("Unmute device audio"), (_, _) => ToggleMute());
         record = new RecordButton(false) { Dock = DockStyle.Fill, Margin = new Padding(2) };
@@ -185,7 +184,7 @@ internal sealed class DeviceCard : UserControl
         // alive.
         if (!resourcesDisposed && title is not null && header is not null)
         {
-            var scale = DeviceDpi / 96F;
+            var scale = Ui.Dpi / 96F;
 
             var side = (int)Math.Round(10 * scale);
             // The badge is made at least wide enough for its longest state text, so switching

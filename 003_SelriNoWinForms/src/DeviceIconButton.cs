@@ -1,9 +1,10 @@
-using WinForms = System.Windows.Forms;
-using Drawing = System.Drawing;
-using Drawing2D = System.Drawing.Drawing2D;
 using System.ComponentModel;
 
 namespace SelriNo.WinForms;
+
+using WinForms = System.Windows.Forms;
+using Drawing = System.Drawing;
+using Drawing2D = System.Drawing.Drawing2D;
 
 /// <summary>
 /// Flat, transparent-background icon button styled for the device panel: no
@@ -52,7 +53,7 @@ internal sealed class DeviceIconButton : WinForms.Button {
 
         // 96 DPI is the 100% baseline; at 144 DPI the scale is 1.5, giving an inset of 6 px and an
         // icon cap of 36 px.
-        float dpiScale = DeviceDpi / 96f;
+        float dpiScale = Ui.Dpi / 96f;
         int inset = Math.Max(2, (int)Math.Round(4 * dpiScale));
         // The icon is at most 24 DIP and never larger than the inset client area.
         int iconExtent = Math.Max(0, Math.Min((int)Math.Round(24 * dpiScale), Math.Min(ClientSize.Height - 2 * inset, ClientSize.Width - 2 * inset)));

@@ -83,7 +83,7 @@ sealed class DeviceSettingsForm : Form
             fields.RowStyles.Add(new RowStyle(SizeType.AutoSize));
             // The label width limit of 220 is scaled from 96 DPI; at 144 DPI it becomes 330
             // pixels.
-            fields.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, MaximumSize = new Size((int)Math.Round(220 * DeviceDpi / 96f), 0), Margin = new Padding(3, 8, 8, 8) }, 0, row);
+            fields.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left, MaximumSize = new Size((int)Math.Round(220 * Ui.Dpi / 96f), 0), Margin = new Padding(3, 8, 8, 8) }, 0, row);
             control.Dock = DockStyle.Fill;
             fields.Controls.Add(control, 1, row);
         }
@@ -118,7 +118,7 @@ sealed class DeviceSettingsForm : Form
         // The password is not trimmed: spaces at either end are sent to the camera as part of the
         // secret.
         var password = this.password.Text;
-        return new(connectionMode.SelectedIndex == 1 ? CameraConnectionMode.DirectRtsp : CameraConnectionMode.OnvifProfile, address.Text.Trim(), rtspAddress.Text.Trim(), userName.Trim(), password);
+        return new(connectionMode.SelectedIndex == 1 ? CameraConnectionMode.DirectRtsp : CameraConnectionMode.Onvif, address.Text.Trim(), rtspAddress.Text.Trim(), userName.Trim(), password);
     }
 
     private static string DescribeAuthenticationInput(ConnectionInput input)
@@ -162,7 +162,7 @@ sealed class DeviceSettingsForm : Form
             else
             {
                 connectionClient = new OnvifClient(input.Username, input.Password);
-                info = await connectionClient.ConnectAsync(input.ServiceUrl, original.ProfileToken, ResolutionPreference.MostPixels, lifetime.Token);
+                info = await connectionClient.ConnectAsync(input.ServiceUrl, original.ProfileToken, ResolutionPreference.Standard, lifetime.Token);
             }
             // The form may have closed while the await ran; returning here keeps results from
             // being written to a closed dialog.
@@ -173,7 +173,7 @@ sealed class DeviceSettingsForm : Form
             connection = info; testedInput = input; profiles.Items.Clear(); profiles.Items.AddRange(info.Profiles.Cast<object>().ToArray()); profiles.SelectedItem = info.SelectedProfile;
             status.Text = (input.Mode == CameraConnectionMode.DirectRtsp ? AppText.T("Direct RTSP succeeded: live video frames received. You can Play Stream or Save ONVIF Device. This connection uses the camera's current resolution.") : AppText.F($"Connected: {info.Manufacturer} {info.Model}. {info.Profiles.Count} profile(s) available.")) + "\r\n\r\n" + inputDescription;
         }
-        catch (Exception ex) { if (!lifetime.IsCancellationRequested) status.Text = Ui.Error(ex) + (input.Mode == CameraConnectionMode.OnvifProfile ? AppText.T("\r\n\r\nFor Valsalin IPCam, click Use Valsalin RTSP, then Test Connection to verify the video stream directly.") : "") + "\r\n\r\n" + inputDescription; }
+        catch (Exception ex) { if (!lifetime.IsCancellationRequested) status.Text = Ui.Error(ex) + (input.Mode == CameraConnectionMode.Onvif ? AppText.T("\r\n\r\nFor Valsalin IPCam, click Use Valsalin RTSP, then Test Connection to verify the video stream directly.") : "") + "\r\n\r\n" + inputDescription; }
         finally { busy = false; if (!IsDisposed) UpdateButtons(); }
     }
     private async Task<string> SelectedStreamAsync()

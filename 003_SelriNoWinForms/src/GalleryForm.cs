@@ -169,7 +169,7 @@ internal sealed class GalleryForm : Form
                 return;
             }
             RejectReparsePoint(folder);
-            foreach (var path in Directory.EnumerateFiles(folder, "*.mp4", SearchOption.TopDirectoryOnly).OrderDescending())
+            foreach (var path in Directory.EnumerateFiles(folder, "*.mp4", SearchOption.TopDirectoryOnly).OrderByDescending(path => path))
             {
                 // Files ending in .partial.mp4 are skipped so the list shows only completed
                 // recordings.

@@ -97,10 +97,10 @@ internal sealed class MainForm : Form
         foreach (var (layout, label) in new[]
         {
             (DeviceLayout.List, AppText.T("☷ List")),
-            (DeviceLayout.TwoByTwo, "▦ 2×2"),
-            (DeviceLayout.ThreeByTwo, "▦ 3×2"),
-            (DeviceLayout.ThreeByThree, "▦ 3×3"),
-            (DeviceLayout.FourByThree, "▦ 4×3")
+            (DeviceLayout.Grid2x2, "▦ 2×2"),
+            (DeviceLayout.Grid3x2, "▦ 3×2"),
+            (DeviceLayout.Grid3x3, "▦ 3×3"),
+            (DeviceLayout.Grid4x3, "▦ 4×3")
         })
         {
             // The new layout is set before Save so it gets stored. If Save fails it is rolled back
@@ -183,8 +183,7 @@ internal sealed class MainForm : Form
                 catch (Exception ex) { operationStatus = Ui.Error(ex); }
             }));
         };
-        // Cards are built once the handle exists, when DeviceDpi is known, and the timer starts
-        // only then.
+        // Cards are built once the handle exists, and the timer starts only then.
         Shown += (_, _) => { SyncCards(); ArrangeCards(); timer.Start(); _ = RefreshStorageAsync(); };
         FormClosing += OnClosing;
     }
@@ -220,7 +219,7 @@ internal sealed class MainForm : Form
         // rightActions exists, 245 px at 96 DPI is reserved, for example 368 px at 144 DPI.
         ConstrainToolbar(menuBar?.Controls.Count > 1
             ? menuBar.Controls[1].Width + menuBar.Controls[1].Margin.Horizontal
-            : (int)Math.Round(245 * DeviceDpi / 96d));
+            : (int)Math.Round(245 * Ui.Dpi / 96d));
         base.OnClientSizeChanged(e);
     }
     private void ConstrainToolbar(int reserved)
@@ -365,14 +364,14 @@ internal sealed class MainForm : Form
             var layout = data.Settings.Layout;
             var (columns, rows) = layout switch
             {
-                DeviceLayout.TwoByTwo => (2, 2),
-                DeviceLayout.ThreeByTwo => (3, 2),
-                DeviceLayout.ThreeByThree => (3, 3),
-                DeviceLayout.FourByThree => (4, 3),
+                DeviceLayout.Grid2x2 => (2, 2),
+                DeviceLayout.Grid3x2 => (3, 2),
+                DeviceLayout.Grid3x3 => (3, 3),
+                DeviceLayout.Grid4x3 => (4, 3),
                 _ => (1, Math.Max(1, cards.Count))
             };
             bool list = layout == DeviceLayout.List;
-            float scale = DeviceDpi / 96f;
+            float scale = Ui.Dpi / 96f;
             int listHeight = (int)Math.Round(310 * scale);
             int capacity = list ? Math.Max(1, cards.Count) : columns * rows;
             // Pages are rounded up and there is always at least one. For example, 7 cards in 2×2
@@ -426,10 +425,10 @@ internal sealed class MainForm : Form
         // The width fits the longer of the two labels plus 50 px at 96 DPI, but is never under 155
         // px, so the button does not resize when its state flips.
         globalRecord.Width = Math.Max(
-            (int)Math.Round(155 * DeviceDpi / 96d),
+            (int)Math.Round(155 * Ui.Dpi / 96d),
             Math.Max(TextRenderer.MeasureText(AppText.T("Record All"), globalRecord.Font).Width,
                      TextRenderer.MeasureText(AppText.T("Stop All"), globalRecord.Font).Width)
-                + (int)Math.Round(50 * DeviceDpi / 96d));
+                + (int)Math.Round(50 * Ui.Dpi / 96d));
         globalRecord.Enabled = !commandBusy && !editing && !closing;
         applicationSettings.Enabled = !commandBusy && !editing && recording == 0 && !cards.Values.Any(c => c.IsBusy);
         summary.Text = AppText.F($"{cards.Count} device(s) • {cards.Values.Count(c => c.IsAvailable)} live • {recording} recording")
@@ -533,10 +532,10 @@ internal sealed class MainForm : Form
             }
             if (old.ConnectionRetrySeconds != data.Settings.ConnectionRetrySeconds)
                 foreach (var card in cards.Values) card.RefreshRetryInterval();
-            // Only Direct cards are rebuilt, since only they use the resolution setting here.
+            // Only ONVIF cards are rebuilt, since only they use the resolution setting here.
             // ReplaceAsync with the same device restarts the stream.
             if (old.Resolution != data.Settings.Resolution)
-                await Task.WhenAll(cards.Values.Where(card => card.Device.ConnectionMode == CameraConnectionMode.Direct)
+                await Task.WhenAll(cards.Values.Where(card => card.Device.ConnectionMode == CameraConnectionMode.Onvif)
                     .Select(card => card.ReplaceAsync(card.Device)));
         }
         catch (Exception ex) { Ui.ShowError(this, ex); }

@@ -70,7 +70,7 @@ internal sealed class SettingsForm : Form
             fields.Controls.Add(new Label
             {
                 Text = label, AutoSize = true, Anchor = AnchorStyles.Left,
-                MaximumSize = new Size((int)Math.Round(240 * DeviceDpi / 96.0), 0),
+                MaximumSize = new Size((int)Math.Round(240 * Ui.Dpi / 96.0), 0),
                 Margin = new Padding(3, 8, 8, 8)
             }, 0, row);
             fields.Controls.Add(input, 1, row);

@@ -7,6 +7,15 @@ internal static class Ui
 {
     public static readonly Color Background = Color.FromArgb(241, 244, 249);
 
+    /// <summary>The screen's DPI, read once: Mono has no per-monitor DPI.</summary>
+    public static readonly int Dpi = ReadDpi();
+
+    private static int ReadDpi()
+    {
+        using var graphics = Graphics.FromHwnd(IntPtr.Zero);
+        return (int)Math.Round(graphics.DpiX);
+    }
+
     /// <summary>
     /// Width becomes a minimum; AutoSize lets translated text widen the button.
     /// </summary>
