@@ -14,7 +14,7 @@ public sealed class MainFormTests : IDisposable
 
     public void Dispose()
     {
-        if (form is not null)
+        if (form is not null && !UiThread.Invoke(() => form.IsDisposed))
         {
             UiThread.Invoke(() => form.Close());
             UiThread.WaitFor(() => form.IsDisposed || !form.Visible).Wait();
@@ -47,5 +47,79 @@ public sealed class MainFormTests : IDisposable
         data.Devices.Add(Camera(1));
         Open(data);
         await UiThread.WaitFor(() => All<DeviceCard>(form!).Single().IsAvailable, 40);
+    }
+
+    private static Button ButtonOf(Control root, string text) => All<Button>(root).First(button => button.Text == text);
+
+    [Fact]
+    public async Task LayoutsPageTheCardsAndAreSaved()
+    {
+        var data = new AppData();
+        for (var i = 0; i < 5; i++) data.Devices.Add(new SavedDevice { Name = $"Off {i}", StreamEnabled = false });
+        var store = Open(data);
+        await UiThread.WaitFor(() => All<DeviceCard>(form!).Count() == 4);
+        var pageLabel = UiThread.Invoke(() => All<Label>(form!).Single(label => label.Text == "1 / 2"));
+        UiThread.Invoke(() => ButtonOf(form!, "›").PerformClick());
+        Assert.Equal(("2 / 2", 1), UiThread.Invoke(() => (pageLabel.Text, All<DeviceCard>(form!).Count())));
+        Assert.False(UiThread.Invoke(() => ButtonOf(form!, "›").Enabled));
+        UiThread.Invoke(() => ButtonOf(form!, "▦ 3×2").PerformClick());
+        Assert.Equal(("1 / 1", 5), UiThread.Invoke(() => (pageLabel.Text, All<DeviceCard>(form!).Count())));
+        UiThread.Invoke(() => ButtonOf(form!, "☷ List").PerformClick());
+        Assert.Equal(DeviceLayout.List, store.Load().Settings.Layout);
+        Assert.Equal(5, UiThread.Invoke(() => All<DeviceCard>(form!).Count()));
+    }
+
+    [Fact]
+    public async Task RecordAllMakesAClip()
+    {
+        var data = new AppData();
+        var device = Camera(2);
+        data.Devices.Add(device);
+        Open(data);
+        var card = UiThread.Invoke(() => All<DeviceCard>(form!).Single());
+        await UiThread.WaitFor(() => card.IsAvailable, 40);
+        UiThread.Invoke(() => ButtonOf(form!, "Record All").PerformClick());
+        await UiThread.WaitFor(() => card.IsRecording);
+        await Task.Delay(3000);
+        UiThread.Invoke(() => ButtonOf(form!, "Stop All").PerformClick());
+        await UiThread.WaitFor(() => !card.IsRecording && !card.IsBusy);
+        var clip = Assert.Single(Directory.GetFiles(AppStore.DeviceFolder(Path.Combine(folder, "videos"), device.Id)));
+        Assert.EndsWith(".mp4", clip);
+        Assert.DoesNotContain(".partial", clip);
+    }
+
+    [Fact]
+    public async Task SettingsRefuseAnUnusableFolder()
+    {
+        var videos = Path.Combine(folder, "chosen");
+        var dialog = UiThread.Invoke(() => { var settings = new SettingsForm(new AppSettings { VideoFolder = "videos" }); settings.Show(); return settings; });
+        UiThread.Post(() => ButtonOf(dialog, "Save").PerformClick());
+        await UiThread.WaitFor(() => Application.OpenForms.Cast<Form>().Any(open => open.GetType().Name.Contains("MessageBox")));
+        UiThread.Invoke(() => Application.OpenForms.Cast<Form>().First(open => open.GetType().Name.Contains("MessageBox")).Close());
+        Assert.Equal((DialogResult.None, null), UiThread.Invoke(() => (dialog.DialogResult, (AppSettings?)dialog.Result)));
+        UiThread.Invoke(() => { All<TextBox>(dialog).Single(box => box.Text == "videos").Text = videos; ButtonOf(dialog, "Save").PerformClick(); });
+        Assert.Equal((DialogResult.OK, videos), UiThread.Invoke(() => (dialog.DialogResult, dialog.Result.VideoFolder)));
+        Assert.True(Directory.Exists(videos));
+        UiThread.Invoke(dialog.Dispose);
+    }
+
+    [Fact]
+    public async Task ClosingFinalizesTheRecordingAndSavesTheWindowSize()
+    {
+        var data = new AppData();
+        var device = Camera(1);
+        data.Devices.Add(device);
+        var store = Open(data);
+        var card = UiThread.Invoke(() => All<DeviceCard>(form!).Single());
+        await UiThread.WaitFor(() => card.IsAvailable, 40);
+        UiThread.Invoke(() => { form!.Size = new System.Drawing.Size(900, 700); All<RecordButton>(card).Single().PerformClick(); });
+        await UiThread.WaitFor(() => card.IsRecording);
+        await Task.Delay(3000);
+        UiThread.Invoke(() => form!.Close());
+        await UiThread.WaitFor(() => form!.IsDisposed);
+        var clip = Assert.Single(Directory.GetFiles(AppStore.DeviceFolder(Path.Combine(folder, "videos"), device.Id)));
+        Assert.DoesNotContain(".partial", clip);
+        var settings = store.Load().Settings;
+        Assert.Equal((900, 700), (settings.WindowWidth, settings.WindowHeight));
     }
 }

@@ -30,6 +30,9 @@ internal static class UiThread
 
     public static void Invoke(Action action) => Invoker.Invoke(action);
 
+    /// <summary>Posts an action that opens a modal window, without waiting for it.</summary>
+    public static void Post(Action action) => Invoker.BeginInvoke(action);
+
     /// <summary>Polls a condition on the UI thread until it holds.</summary>
     public static async Task WaitFor(Func<bool> condition, int seconds = 30)
     {
