@@ -122,4 +122,25 @@ public sealed class MainFormTests : IDisposable
         var settings = store.Load().Settings;
         Assert.Equal((900, 700), (settings.WindowWidth, settings.WindowHeight));
     }
+
+    [Fact]
+    public async Task ALanguageRetranslatesTheOpenWindowAndIsSaved()
+    {
+        var data = new AppData();
+        data.Devices.Add(new SavedDevice { Name = "Off", StreamEnabled = false });
+        var store = Open(data);
+        await UiThread.WaitFor(() => All<DeviceCard>(form!).Any());
+        var menu = (ContextMenuStrip)typeof(MainForm).GetField("languageMenu", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(form);
+        void Choose(string code) => UiThread.Invoke(() => menu.Items.Cast<ToolStripMenuItem>().Single(item => (string)item.Tag! == code).PerformClick());
+        try
+        {
+            Choose("de");
+            Assert.True(UiThread.Invoke(() => All<Button>(form!).Any(button => button.Text == "Suchen") && All<Button>(form!).Any(button => button.Text == "Alle aufnehmen")));
+            Assert.Equal("de", store.Load().Settings.LanguageCode);
+            Choose("ja");
+            Assert.True(UiThread.Invoke(() => All<Label>(form!).Any(label => label.Text == "ストリームオフ") && All<Button>(form!).Any(button => button.Text == "スキャン")));
+        }
+        finally { Choose("en"); }
+        Assert.True(UiThread.Invoke(() => All<Button>(form!).Any(button => button.Text == "Scan")));
+    }
 }
