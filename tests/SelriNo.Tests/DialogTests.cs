@@ -74,4 +74,16 @@ public sealed class DialogTests : IDisposable
         Assert.False(File.Exists(Path.Combine(folder, "20260101-100000.mp4")));
         UiThread.Invoke(gallery.Close);
     }
+
+    [Fact]
+    public async Task PlaybackPlaysARecording()
+    {
+        Directory.CreateDirectory(root);
+        var clip = Path.Combine(root, "clip.mp4");
+        using (var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", $"-loglevel error -f lavfi -i testsrc=size=320x240:rate=5 -t 10 -c:v libx264 \"{clip}\"") { UseShellExecute = false })!)
+            ffmpeg.WaitForExit();
+        var playback = UiThread.Invoke(() => { var form = new PlaybackForm("clip.mp4", clip, false, "", ""); form.Show(); return form; });
+        await UiThread.WaitFor(() => All<LibVLCSharp.WinForms.VideoView>(playback).Single().MediaPlayer!.IsPlaying);
+        UiThread.Invoke(playback.Close);
+    }
 }

@@ -143,4 +143,49 @@ public sealed class MainFormTests : IDisposable
         finally { Choose("en"); }
         Assert.True(UiThread.Invoke(() => All<Button>(form!).Any(button => button.Text == "Scan")));
     }
+
+    private static DeviceIconButton IconOf(Control card, string name) => All<DeviceIconButton>(card).Single(button => button.AccessibleName == name);
+
+    [Fact]
+    public async Task CardControlsTurnTheStreamOffAndShowItFullScreen()
+    {
+        var data = new AppData();
+        data.Devices.Add(Camera(1));
+        var store = Open(data);
+        var card = UiThread.Invoke(() => All<DeviceCard>(form!).Single());
+        await UiThread.WaitFor(() => card.IsAvailable, 40);
+        UiThread.Post(() => All<VideoOverlayButton>(card).Single().PerformClick());
+        await UiThread.WaitFor(() => Application.OpenForms.OfType<FullScreenVideoForm>().Any());
+        var video = UiThread.Invoke(() => All<LibVLCSharp.WinForms.VideoView>(Application.OpenForms.OfType<FullScreenVideoForm>().Single()).Single());
+        UiThread.Invoke(() => Application.OpenForms.OfType<FullScreenVideoForm>().Single().Close());
+        await UiThread.WaitFor(() => !Application.OpenForms.OfType<FullScreenVideoForm>().Any() && All<LibVLCSharp.WinForms.VideoView>(card).Contains(video));
+        UiThread.Invoke(() => IconOf(card, "Turn stream off").PerformClick());
+        await UiThread.WaitFor(() => !card.IsAvailable && All<Label>(card).Any(label => label.Text == "● Off"));
+        Assert.False(store.Load().Devices.Single().StreamEnabled);
+    }
+
+    [Fact]
+    public async Task ADeviceIsEditedFromItsCardAndDeletedWithItsVideosKept()
+    {
+        var data = new AppData();
+        var device = new SavedDevice { Name = "Porch", ServiceUrl = CameraFixture.ServiceUrl(1), StreamEnabled = false };
+        data.Devices.Add(device);
+        var store = Open(data);
+        var videos = AppStore.DeviceFolder(Path.Combine(folder, "videos"), device.Id);
+        Directory.CreateDirectory(videos);
+        File.WriteAllText(Path.Combine(videos, "kept.mp4"), "");
+        var card = UiThread.Invoke(() => All<DeviceCard>(form!).Single());
+        UiThread.Post(() => IconOf(card, "Device settings").PerformClick());
+        await UiThread.WaitFor(() => Application.OpenForms.OfType<DeviceSettingsForm>().Any());
+        var dialog = UiThread.Invoke(() => Application.OpenForms.OfType<DeviceSettingsForm>().Single());
+        // The main window takes no command while the dialog is open; its Settings button shows that.
+        await UiThread.WaitFor(() => !ButtonOf(form!, "Settings").Enabled);
+        Assert.Contains(UiThread.Invoke(() => All<TextBox>(dialog).Select(box => box.Text).ToArray()), text => text == "Porch");
+        UiThread.Invoke(dialog.Close);
+        await UiThread.WaitFor(() => ButtonOf(form!, "Settings").Enabled);
+        UiThread.Invoke(() => IconOf(card, "Delete device from list").PerformClick());
+        await UiThread.WaitFor(() => !All<DeviceCard>(form!).Any());
+        Assert.Empty(store.Load().Devices);
+        Assert.True(File.Exists(Path.Combine(videos, "kept.mp4")));
+    }
 }
