@@ -4,6 +4,7 @@ using SelriNo.Core;
 using SelriNo.Infrastructure;
 using SelriNo.WinForms;
 using Xunit;
+using static SelriNo.Tests.MainFormTests;
 
 namespace SelriNo.Tests;
 
@@ -13,10 +14,6 @@ public sealed class DialogTests : IDisposable
     private readonly string root = Path.Combine(Path.GetTempPath(), "selrino-dialogs-" + Guid.NewGuid().ToString("N"));
 
     public void Dispose() { if (Directory.Exists(root)) Directory.Delete(root, true); }
-
-    private static IEnumerable<T> All<T>(Control parent) where T : Control => MainFormTests.All<T>(parent);
-
-    private static Button ButtonOf(Control parent, string text) => All<Button>(parent).First(button => button.Text == text);
 
     [Fact]
     public async Task ScanListsCamerasAndTheDeviceDialogTestsAndSavesOne()

@@ -49,7 +49,7 @@ public sealed class MainFormTests : IDisposable
         await UiThread.WaitFor(() => All<DeviceCard>(form!).Single().IsAvailable, 40);
     }
 
-    private static Button ButtonOf(Control root, string text) => All<Button>(root).First(button => button.Text == text);
+    internal static Button ButtonOf(Control root, string text) => All<Button>(root).First(button => button.Text == text);
 
     [Fact]
     public async Task LayoutsPageTheCardsAndAreSaved()
