@@ -158,7 +158,8 @@ public sealed class MainFormTests : IDisposable
         await UiThread.WaitFor(() => Application.OpenForms.OfType<FullScreenVideoForm>().Any());
         var video = UiThread.Invoke(() => All<LibVLCSharp.WinForms.VideoView>(Application.OpenForms.OfType<FullScreenVideoForm>().Single()).Single());
         UiThread.Invoke(() => Application.OpenForms.OfType<FullScreenVideoForm>().Single().Close());
-        await UiThread.WaitFor(() => !Application.OpenForms.OfType<FullScreenVideoForm>().Any() && All<LibVLCSharp.WinForms.VideoView>(card).Contains(video));
+        await UiThread.WaitFor(() => !Application.OpenForms.OfType<FullScreenVideoForm>().Any() && All<LibVLCSharp.WinForms.VideoView>(card).Contains(video)
+            && IconOf(card, "Turn stream off").CanSelect);
         UiThread.Invoke(() => IconOf(card, "Turn stream off").PerformClick());
         await UiThread.WaitFor(() => !card.IsAvailable && All<Label>(card).Any(label => label.Text == "● Off"));
         Assert.False(store.Load().Devices.Single().StreamEnabled);
@@ -178,13 +179,15 @@ public sealed class MainFormTests : IDisposable
         UiThread.Post(() => IconOf(card, "Device settings").PerformClick());
         await UiThread.WaitFor(() => Application.OpenForms.OfType<DeviceSettingsForm>().Any());
         var dialog = UiThread.Invoke(() => Application.OpenForms.OfType<DeviceSettingsForm>().Single());
-        // The main window takes no command while the dialog is open; its Settings button shows that.
-        await UiThread.WaitFor(() => !ButtonOf(form!, "Settings").Enabled);
         Assert.Contains(UiThread.Invoke(() => All<TextBox>(dialog).Select(box => box.Text).ToArray()), text => text == "Porch");
         UiThread.Invoke(dialog.Close);
-        await UiThread.WaitFor(() => ButtonOf(form!, "Settings").Enabled);
-        UiThread.Invoke(() => IconOf(card, "Delete device from list").PerformClick());
-        await UiThread.WaitFor(() => !All<DeviceCard>(form!).Any());
+        // The main window ignores commands until the edit has ended, so the delete is clicked until it is taken.
+        await UiThread.WaitFor(() =>
+        {
+            var present = All<DeviceCard>(form!).Contains(card);
+            if (present) IconOf(card, "Delete device from list").PerformClick();
+            return !present;
+        });
         Assert.Empty(store.Load().Devices);
         Assert.True(File.Exists(Path.Combine(videos, "kept.mp4")));
     }

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace SelriNo.Tests;
@@ -34,10 +35,10 @@ internal static class UiThread
     public static void Post(Action action) => Invoker.BeginInvoke(action);
 
     /// <summary>Polls a condition on the UI thread until it holds.</summary>
-    public static async Task WaitFor(Func<bool> condition, int seconds = 30)
+    public static async Task WaitFor(Func<bool> condition, int seconds = 30, [CallerLineNumber] int line = 0)
     {
         for (var deadline = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < deadline; await Task.Delay(200))
             if (Invoke(condition)) return;
-        throw new TimeoutException("The window did not reach the expected state.");
+        throw new TimeoutException($"The window did not reach the state awaited at line {line}.");
     }
 }
