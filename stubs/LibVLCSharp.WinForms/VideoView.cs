@@ -7,6 +7,9 @@ namespace LibVLCSharp.WinForms;
 
 public class VideoView : Control
 {
+    // Until a view has a window of its own, its player draws into this hidden one, so libvlc never
+    // opens a window of its own.
+    private static Control? hiddenWindow;
     private MediaPlayer? mediaPlayer;
 
     public MediaPlayer? MediaPlayer
@@ -16,7 +19,7 @@ public class VideoView : Control
         {
             if (ReferenceEquals(mediaPlayer, value)) return;
             mediaPlayer = value;
-            if (IsHandleCreated) Attach();
+            Attach();
         }
     }
 
@@ -29,8 +32,15 @@ public class VideoView : Control
     private void Attach()
     {
         if (mediaPlayer is null) return;
-        if (Environment.OSVersion.Platform == PlatformID.Unix) mediaPlayer.XWindow = (uint)Handle;
-        else mediaPlayer.Hwnd = Handle;
+        var window = IsHandleCreated ? Handle : (hiddenWindow ??= new Control()).Handle;
+        if (Environment.OSVersion.Platform == PlatformID.Unix) mediaPlayer.XWindow = (uint)window;
+        else mediaPlayer.Hwnd = window;
+        // A video output that is already running keeps its window: selecting its track again moves
+        // it into the new one.
+        var track = mediaPlayer.VideoTrack;
+        if (track < 0) return;
+        mediaPlayer.SetVideoTrack(-1);
+        mediaPlayer.SetVideoTrack(track);
     }
 
     protected override void Dispose(bool disposing)
