@@ -137,6 +137,12 @@ public sealed class MainFormTests : IDisposable
             Choose("de");
             Assert.True(UiThread.Invoke(() => All<Button>(form!).Any(button => button.Text == "Suchen") && All<Button>(form!).Any(button => button.Text == "Alle aufnehmen")));
             Assert.Equal("de", store.Load().Settings.LanguageCode);
+            UiThread.Post(() => ButtonOf(form!, "Einstellungen").PerformClick());
+            await UiThread.WaitFor(() => Application.OpenForms.OfType<SettingsForm>().Any());
+            var settings = UiThread.Invoke(() => Application.OpenForms.OfType<SettingsForm>().Single());
+            Assert.Equal(("Anwendungseinstellungen", true), UiThread.Invoke(() => (settings.Text, All<Button>(settings).Any(button => button.Text == "Speichern"))));
+            UiThread.Invoke(settings.Close);
+            await UiThread.WaitFor(() => !Application.OpenForms.OfType<SettingsForm>().Any());
             Choose("ja");
             Assert.True(UiThread.Invoke(() => All<Label>(form!).Any(label => label.Text == "ストリームオフ") && All<Button>(form!).Any(button => button.Text == "スキャン")));
         }
