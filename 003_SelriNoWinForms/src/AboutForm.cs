@@ -223,11 +223,7 @@ internal sealed class AboutForm : Form
         {
             try
             {
-                // UseShellExecute is required on .NET so the URL opens in the default browser
-                // instead of being treated as an executable.
-                Process.Start(new ProcessStartInfo(
-                    "https://www.camera-vendor.example/what-is-onvif-and-rtsp.html")
-                { UseShellExecute = true });
+                Process.Start(Browser("https://www.camera-vendor.example/what-is-onvif-and-rtsp.html"));
                 // The link is only marked as visited after the browser launch succeeds.
                 onvifGuide.LinkVisited = true;
             }
@@ -260,9 +256,7 @@ internal sealed class AboutForm : Form
         {
             try
             {
-                Process.Start(new ProcessStartInfo(
-                    "https://www.camera-vendor.example")
-                { UseShellExecute = true });
+                Process.Start(Browser("https://www.camera-vendor.example"));
             }
             catch (Exception error)
             {
@@ -361,6 +355,14 @@ internal sealed class AboutForm : Form
         ownedFonts.Add(font);
         return font;
     }
+
+    /// <summary>
+    /// The start that opens a URL in the default browser. UseShellExecute does that on .NET; Mono on
+    /// Linux cannot open a URL through the shell, so there the URL is handed to xdg-open.
+    /// </summary>
+    private static ProcessStartInfo Browser(string url) => Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", url) { UseShellExecute = false }
+        : new ProcessStartInfo(url) { UseShellExecute = true };
 
     /// <summary>Creates an application-themed label with an English fallback and
     /// non-clipping DPI-aware vertical bounds.</summary>

@@ -83,4 +83,24 @@ public sealed class DialogTests : IDisposable
         await UiThread.WaitFor(() => All<LibVLCSharp.WinForms.VideoView>(playback).Single().MediaPlayer!.IsPlaying);
         UiThread.Invoke(playback.Close);
     }
+
+    [Fact]
+    public async Task TheAboutLinkHandsItsAddressToXdgOpen()
+    {
+        Directory.CreateDirectory(root);
+        var received = Path.Combine(root, "received.txt");
+        var browser = Path.Combine(root, "browser.sh");
+        File.WriteAllText(browser, $"#!/bin/sh\necho \"$1\" > \"{received}\"\n");
+        Process.Start("chmod", $"+x \"{browser}\"")!.WaitForExit();
+        Environment.SetEnvironmentVariable("BROWSER", browser);
+        var about = UiThread.Invoke(() => { var form = new AboutForm(); form.Show(); return form; });
+        var link = UiThread.Invoke(() => All<LinkLabel>(about).Single());
+        // A failed start shows a modal error, so the click is posted.
+        UiThread.Post(() => typeof(LinkLabel).GetMethod("OnLinkClicked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]));
+        await UiThread.WaitFor(() => File.Exists(received) && File.ReadAllText(received).Length > 0);
+        Assert.Equal("https://www.camera-vendor.example/what-is-onvif-and-rtsp.html", File.ReadAllText(received).Trim());
+        Assert.True(UiThread.Invoke(() => link.LinkVisited));
+        UiThread.Invoke(about.Close);
+    }
 }
