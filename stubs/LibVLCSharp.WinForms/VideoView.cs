@@ -7,9 +7,9 @@ namespace LibVLCSharp.WinForms;
 
 public class VideoView : Control
 {
-    // Until a view has a window of its own, its player draws into this hidden one, so libvlc never
-    // opens a window of its own.
-    private static Control? hiddenWindow;
+    // Until a view has a window of its own, its player draws into this view's own hidden one (libvlc
+    // lets only one video output use a window), so libvlc never opens a window of its own.
+    private Control? hiddenWindow;
     private MediaPlayer? mediaPlayer;
 
     public MediaPlayer? MediaPlayer
@@ -45,7 +45,11 @@ public class VideoView : Control
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) mediaPlayer = null;
+        if (disposing)
+        {
+            mediaPlayer = null;
+            hiddenWindow?.Dispose();
+        }
         base.Dispose(disposing);
     }
 }
