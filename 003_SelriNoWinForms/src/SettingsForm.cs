@@ -55,7 +55,7 @@ internal sealed class SettingsForm : Form
         {
             Minimum = 0.1M,
             Maximum = 1000000,
-            Value = current.MaximumStorageGb,
+            Value = Math.Clamp(current.MaximumStorageGb, AppSettings.MinimumStorageGb, AppSettings.MaximumStorageGbAllowed),
             DecimalPlaces = 1,
             Increment = 1,
             ThousandsSeparator = true,

@@ -92,13 +92,13 @@ public sealed class MainFormTests : IDisposable
     public async Task SettingsRefuseAnUnusableFolder()
     {
         var videos = Path.Combine(folder, "chosen");
-        var dialog = UiThread.Invoke(() => { var settings = new SettingsForm(new AppSettings { VideoFolder = "videos" }); settings.Show(); return settings; });
+        var dialog = UiThread.Invoke(() => { var settings = new SettingsForm(new AppSettings { VideoFolder = "videos", MaximumStorageGb = 0 }); settings.Show(); return settings; });
         UiThread.Post(() => ButtonOf(dialog, "Save").PerformClick());
         await UiThread.WaitFor(() => Application.OpenForms.Cast<Form>().Any(open => open.GetType().Name.Contains("MessageBox")));
         UiThread.Invoke(() => Application.OpenForms.Cast<Form>().First(open => open.GetType().Name.Contains("MessageBox")).Close());
         Assert.Equal((DialogResult.None, null), UiThread.Invoke(() => (dialog.DialogResult, (AppSettings?)dialog.Result)));
         UiThread.Invoke(() => { All<TextBox>(dialog).Single(box => box.Text == "videos").Text = videos; ButtonOf(dialog, "Save").PerformClick(); });
-        Assert.Equal((DialogResult.OK, videos), UiThread.Invoke(() => (dialog.DialogResult, dialog.Result.VideoFolder)));
+        Assert.Equal((DialogResult.OK, videos, 0.1m), UiThread.Invoke(() => (dialog.DialogResult, dialog.Result.VideoFolder, dialog.Result.MaximumStorageGb)));
         Assert.True(Directory.Exists(videos));
         UiThread.Invoke(dialog.Dispose);
     }
