@@ -1,4 +1,4 @@
-using System.Collections.Concurrent;
+using SelriNo.Core;
 
 namespace SelriNo.Infrastructure;
 
@@ -30,7 +30,7 @@ public static class VideoStorageManager
 
     public static async Task EnsureWithinLimitAsync(string root, decimal maximumGb, CancellationToken cancellation)
     {
-        if (maximumGb < 0.1M || maximumGb > 1_000_000M)
+        if (maximumGb < AppSettings.MinimumStorageGb || maximumGb > AppSettings.MaximumStorageGbAllowed)
             throw new RecordingException("Maximum Storage is invalid. Choose a value from 0.1 to 1,000,000 GB in Settings.");
         string fullRoot = ValidateRoot(root);
         // checked makes an overflow throw instead of wrapping; for example 0.1 GB becomes

@@ -53,8 +53,8 @@ internal sealed class SettingsForm : Form
         var folder = new TextBox { Text = current.VideoFolder, Dock = DockStyle.Fill };
         var maximumStorage = new NumericUpDown
         {
-            Minimum = 0.1M,
-            Maximum = 1000000,
+            Minimum = AppSettings.MinimumStorageGb,
+            Maximum = AppSettings.MaximumStorageGbAllowed,
             Value = Math.Clamp(current.MaximumStorageGb, AppSettings.MinimumStorageGb, AppSettings.MaximumStorageGbAllowed),
             DecimalPlaces = 1,
             Increment = 1,
