@@ -23,7 +23,7 @@ public sealed class OnvifClient(string username, string password) : IDisposable
     /// </summary>
     private readonly Dictionary<string, int> requestFormats = new(StringComparer.Ordinal);
 
-    public async Task<ConnectionInfo?> ConnectAsync(string serviceUrl, string? preferredToken, ResolutionPreference resolution, CancellationToken cancellation)
+    public async Task<ConnectionInfo> ConnectAsync(string serviceUrl, string? preferredToken, ResolutionPreference resolution, CancellationToken cancellation)
     {
         ValidateServiceUrl(serviceUrl);
         var host = new Uri(serviceUrl).Host;

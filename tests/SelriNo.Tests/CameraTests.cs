@@ -16,12 +16,12 @@ public sealed class CameraTests : IDisposable
     public async Task ConnectReadsTheCameraAndPicksTheProfile()
     {
         using var client = new OnvifClient("admin", "admin");
-        var info = (await client.ConnectAsync(CameraFixture.ServiceUrl(1), "sub", ResolutionPreference.Standard, CancellationToken.None))!;
+        var info = await client.ConnectAsync(CameraFixture.ServiceUrl(1), "sub", ResolutionPreference.Standard, CancellationToken.None);
         Assert.Equal(("Stand-in", "OnvifCamera"), (info.Manufacturer, info.Model));
         Assert.Equal([(1280, 720), (640, 480)], info.Profiles.Select(p => (p.Width, p.Height)));
         Assert.Equal(("sub", "rtsp://127.0.0.1:8554/cam1/sub"), (info.SelectedProfile.Token, info.StreamUrl));
-        Assert.Equal("main", (await client.ConnectAsync(CameraFixture.ServiceUrl(2), null, ResolutionPreference.HD, CancellationToken.None))!.SelectedProfile.Token);
-        Assert.Equal("rtsp://127.0.0.1:8554/cam2/sub", (await client.ConnectAsync(CameraFixture.ServiceUrl(2), "main", ResolutionPreference.VGA, CancellationToken.None))!.StreamUrl);
+        Assert.Equal("main", (await client.ConnectAsync(CameraFixture.ServiceUrl(2), null, ResolutionPreference.HD, CancellationToken.None)).SelectedProfile.Token);
+        Assert.Equal("rtsp://127.0.0.1:8554/cam2/sub", (await client.ConnectAsync(CameraFixture.ServiceUrl(2), "main", ResolutionPreference.VGA, CancellationToken.None)).StreamUrl);
         var missing = await Assert.ThrowsAsync<InvalidDataException>(() => client.ConnectAsync(CameraFixture.ServiceUrl(1), null, ResolutionPreference.FullHD, CancellationToken.None));
         Assert.Contains("1920×1080 is unavailable", missing.Message);
     }
