@@ -106,7 +106,7 @@ internal sealed class AboutForm : Form
             GraphicsState state = e.Graphics.Save();
             try
             {
-                e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 using SolidBrush fill = new(BackColor);
                 e.Graphics.FillPath(fill, path);
                 if (BorderColor != Color.Transparent)
@@ -265,18 +265,18 @@ internal sealed class AboutForm : Form
         };
         Add(siteButton);
 
-        System.Reflection.Assembly assembly = typeof(AboutForm).Assembly;
+        Assembly assembly = typeof(AboutForm).Assembly;
         // Anything after '+' in the informational version is dropped, so "1.2.0+abc" is shown as
         // "1.2.0". If that attribute is absent, the assembly version is used.
         string version = assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0]
             ?? assembly.GetName().Version?.ToString()
             ?? "unavailable";
         Add(Text(AppText.F($"Version {version}"), detailFont, secondary, true, 16));
         Add(Text("Recordings saved by this application, the camera phone and a browser are separate copies, not automatic cloud backups. Save important clips before storage cleanup removes them. Features depend on camera support, permissions, app activity and network conditions.",
             detailFont, Color.FromArgb(123, 131, 125), true, 14));
-        using (System.IO.Stream? logoStream = assembly.GetManifestResourceStream(
+        using (Stream? logoStream = assembly.GetManifestResourceStream(
             "SelriNo.Assets.ValsalinLogo.png"))
         {
             if (logoStream != null)

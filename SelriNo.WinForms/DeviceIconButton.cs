@@ -69,7 +69,7 @@ internal sealed class DeviceIconButton : WinForms.Button {
         if (showAllDatesIcon) {
             // "All recordings" glyph: two filled rows, drawn on a 24×24 grid
             // that is scaled to fit the icon bounds.
-            Drawing.Drawing2D.GraphicsState state = e.Graphics.Save();
+            Drawing2D.GraphicsState state = e.Graphics.Save();
             try {
                 e.Graphics.SmoothingMode = Drawing2D.SmoothingMode.AntiAlias;
                 e.Graphics.TranslateTransform(iconBounds.Left, iconBounds.Top);

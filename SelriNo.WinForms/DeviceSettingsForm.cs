@@ -114,11 +114,9 @@ sealed class DeviceSettingsForm : Form
     }
     private ConnectionInput CaptureInput()
     {
-        var userName = username.Text;
         // The password is not trimmed: spaces at either end are sent to the camera as part of the
         // secret.
-        var password = this.password.Text;
-        return new(connectionMode.SelectedIndex == 1 ? CameraConnectionMode.DirectRtsp : CameraConnectionMode.Onvif, address.Text.Trim(), rtspAddress.Text.Trim(), userName.Trim(), password);
+        return new(connectionMode.SelectedIndex == 1 ? CameraConnectionMode.DirectRtsp : CameraConnectionMode.Onvif, address.Text.Trim(), rtspAddress.Text.Trim(), username.Text.Trim(), password.Text);
     }
 
     private static string DescribeAuthenticationInput(ConnectionInput input)

@@ -130,13 +130,13 @@ internal sealed class MainForm : Form
             toolbar.Controls.Add(layoutButton);
         }
         applicationSettings = Ui.Button(AppText.T("Settings"), async (_, _) => await OpenSettingsAsync(), 95);
-        ((FlowLayoutPanel)toolbar).Controls.Add(applicationSettings);
+        toolbar.Controls.Add(applicationSettings);
         // page may fall outside the range here; ArrangeCards clamps it.
         previous = Ui.Button("‹", (_, _) => { page--; ArrangeCards(); }, 38);
         next = Ui.Button("›", (_, _) => { page++; ArrangeCards(); }, 38);
         var pageControls = new FlowLayoutPanel { AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Margin = new Padding(8, 0, 0, 0) };
         pageControls.Controls.AddRange([previous, pageLabel, next]);
-        ((FlowLayoutPanel)toolbar).Controls.Add(pageControls);
+        toolbar.Controls.Add(pageControls);
         var about = Ui.Button(AppText.T("About"), (_, _) => { if (!closing) using (var dialog = new AboutForm()) dialog.ShowDialog(this); }, 90);
         about.Anchor = AnchorStyles.Top | AnchorStyles.Right;
         about.AccessibleName = AppText.T("About SelriNo");
