@@ -76,8 +76,8 @@ public sealed class OnvifClient(string username, string password) : IDisposable
     public async Task<string> GetStreamUrlAsync(string mediaUrl, string token, string host, CancellationToken cancellation)
     {
         const string stream = "<v:StreamSetup><tt:Stream>RTP-Unicast</tt:Stream><tt:Transport><tt:Protocol>RTSP</tt:Protocol></tt:Transport></v:StreamSetup><v:ProfileToken>";
-        var s = Value(await CallAsync(mediaUrl, MediaNs, "GetStreamUri", stream + Escape(token) + "</v:ProfileToken>", cancellation), "Uri");
-        if (!Uri.TryCreate(RepairHost(s, host), UriKind.Absolute, out var rtsp) || rtsp.Scheme != "rtsp") throw new InvalidDataException("The camera did not return a supported RTSP stream URL.");
+        var streamUri = Value(await CallAsync(mediaUrl, MediaNs, "GetStreamUri", stream + Escape(token) + "</v:ProfileToken>", cancellation), "Uri");
+        if (!Uri.TryCreate(RepairHost(streamUri, host), UriKind.Absolute, out var rtsp) || rtsp.Scheme != "rtsp") throw new InvalidDataException("The camera did not return a supported RTSP stream URL.");
         // Credentials returned by the camera are removed, so the stored URL never carries them;
         // AuthenticatedStreamUrl adds them back when needed.
         return new UriBuilder(rtsp) { UserName = "", Password = "" }.Uri.AbsoluteUri;

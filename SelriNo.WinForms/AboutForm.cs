@@ -176,9 +176,9 @@ internal sealed class AboutForm : Form
         // Card-like section with a rounded border and tinted background.
         void AddCard(string title, string text, bool callout = false)
         {
-            AboutCard card = new(Text(title, cardTitleFont,
+            AboutCard card = new(CreateLabel(title, cardTitleFont,
                 callout ? Color.FromArgb(36, 69, 44) : ink, top: 0),
-                Text(text, Font, secondary, top: 6))
+                CreateLabel(text, Font, secondary, top: 6))
             {
                 Dock = DockStyle.Top,
                 AutoSize = true,
@@ -191,14 +191,14 @@ internal sealed class AboutForm : Form
             Add(card);
         }
 
-        Add(Text("SelriNo", titleFont, ink, true));
-        Add(Text("Your home cameras, together on Windows", cardTitleFont, accent, true, 4));
-        Add(Text("One place to view. More ways to stay connected.", subtitleFont, ink, true, 24));
-        Add(Text("Bring compatible ONVIF cameras, including Valsalin IPCam, together on your Windows computer. Discover cameras on your home network, watch their live streams and save the moments you need.",
+        Add(CreateLabel("SelriNo", titleFont, ink, true));
+        Add(CreateLabel("Your home cameras, together on Windows", cardTitleFont, accent, true, 4));
+        Add(CreateLabel("One place to view. More ways to stay connected.", subtitleFont, ink, true, 24));
+        Add(CreateLabel("Bring compatible ONVIF cameras, including Valsalin IPCam, together on your Windows computer. Discover cameras on your home network, watch their live streams and save the moments you need.",
             Font, secondary, true, 10));
 
         // Feature overview.
-        Add(Text("What SelriNo does", subtitleFont, ink, top: 26));
+        Add(CreateLabel("What SelriNo does", subtitleFont, ink, top: 26));
         AddCard("Find and organize your cameras", "Scan your local network, test the camera's credentials and save its settings. Use ONVIF discovery or a compatible Direct RTSP address to connect.");
         AddCard("See the views that matter", "Choose a list or camera grid, expand a view to full screen and control each camera's audio. Fit preserves the whole image's proportions; Fill stretches the whole image to the view.");
         AddCard("Save the moments you need", "Record one camera or all available cameras. Choose a clip length and resolution, then review completed recordings in each camera's video gallery.");
@@ -234,9 +234,9 @@ internal sealed class AboutForm : Form
         };
         Add(onvifGuide);
 
-        Add(Text("Designed with reuse in mind", subtitleFont, ink, top: 24));
+        Add(CreateLabel("Designed with reuse in mind", subtitleFont, ink, top: 24));
         AddCard("A useful new role for a spare phone", "Use Valsalin IPCam to turn a compatible spare phone into a IP camera. Keep the phone powered and Valsalin IPCam active, then manage its local live video alongside your other camera live videos here.");
-        Add(Text("Valsalin creates mobile apps to help you get more from both your spare phones and the phones you use every day, including Valsalin Cam and Viewer, Valsalin IPCam, DrivioCam (Dash Cam), and PicWallet.",
+        Add(CreateLabel("Valsalin creates mobile apps to help you get more from both your spare phones and the phones you use every day, including Valsalin Cam and Viewer, Valsalin IPCam, DrivioCam (Dash Cam), and PicWallet.",
             Font, secondary, top: 16));
         Button siteButton = new()
         {
@@ -273,8 +273,8 @@ internal sealed class AboutForm : Form
             ?.InformationalVersion.Split('+')[0]
             ?? assembly.GetName().Version?.ToString()
             ?? "unavailable";
-        Add(Text(AppText.F($"Version {version}"), detailFont, secondary, true, 16));
-        Add(Text("Recordings saved by this application, the camera phone and a browser are separate copies, not automatic cloud backups. Save important clips before storage cleanup removes them. Features depend on camera support, permissions, app activity and network conditions.",
+        Add(CreateLabel(AppText.F($"Version {version}"), detailFont, secondary, true, 16));
+        Add(CreateLabel("Recordings saved by this application, the camera phone and a browser are separate copies, not automatic cloud backups. Save important clips before storage cleanup removes them. Features depend on camera support, permissions, app activity and network conditions.",
             detailFont, Color.FromArgb(123, 131, 125), true, 14));
         using (Stream? logoStream = assembly.GetManifestResourceStream(
             "SelriNo.Assets.ValsalinLogo.png"))
@@ -296,7 +296,7 @@ internal sealed class AboutForm : Form
                 });
             }
         }
-        Add(Text("Developed by Valsalin Mobile", cardTitleFont, secondary, true, top: 10));
+        Add(CreateLabel("Developed by Valsalin Mobile", cardTitleFont, secondary, true, top: 10));
 
         scroll.Controls.Add(body);
         // The body is limited to the scroll panel's width minus a scrollbar, so wrapped text keeps
@@ -366,7 +366,7 @@ internal sealed class AboutForm : Form
 
     /// <summary>Creates an application-themed label with an English fallback and
     /// non-clipping DPI-aware vertical bounds.</summary>
-    internal static Label Text(string text, Font font, Color color, bool centered = false, int top = 0) => new()
+    internal static Label CreateLabel(string text, Font font, Color color, bool centered = false, int top = 0) => new()
     {
         Text = AppText.T(text),
         Font = font,

@@ -419,9 +419,9 @@ internal sealed class DeviceCard : UserControl
         if (closed || busy) return;
         try
         {
-            var muteOnStart = !muted;
-            player.Mute = muteOnStart;
-            muted = muteOnStart;
+            var nowMuted = !muted;
+            player.Mute = nowMuted;
+            muted = nowMuted;
             UpdateStatus();
         }
         catch (Exception exception) { Ui.ShowError(this, exception); }
