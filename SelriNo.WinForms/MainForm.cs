@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Runtime.InteropServices;
 using SelriNo.Core;
 using SelriNo.Infrastructure;
 using LibVLCSharp.Shared;
